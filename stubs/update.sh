@@ -17,12 +17,14 @@ mono ../Bootstrap.exe --activate "$old" staged "$version" status.json &
 boot=$!
 while [ ! -e helper-ready ] && kill -0 "$boot" 2>/dev/null; do sleep 0.1; done
 # Under Mono the bootstrap does not wait for a process that is not its own child, so the old
-# launcher must be gone before helper-commit appears.
-kill "$old"
-while kill -0 "$old" 2>/dev/null; do sleep 0.1; done
-touch helper-commit
+# launcher must be gone before helper-commit appears. Without helper-ready the input was rejected.
+if [ -e helper-ready ]; then
+    kill "$old"
+    while kill -0 "$old" 2>/dev/null; do sleep 0.1; done
+    touch helper-commit
+fi
 code=0
 wait "$boot" || code=$?
 echo "exit code: $code"
-cat status.json
+[ ! -e status.json ] || cat status.json
 echo
