@@ -302,6 +302,10 @@ internal static class Bootstrap
                 try { RunCurrent(root, true); }
                 catch (Exception recoveryFailure) { error += " " + recoveryFailure.Message; }
             }
+            // The recovery file only covers a bootstrap that dies midway. This failure is handled,
+            // so later normal starts must not run in recovery mode.
+            try { File.Delete(Path.Combine(root, Recovery)); }
+            catch (IOException) { }
             RemoveInactive(root, committed);
             try { File.WriteAllText(Path.Combine(payload, "helper-error.txt"), error); }
             catch (IOException) { }

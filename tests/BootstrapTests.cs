@@ -190,6 +190,8 @@ public sealed class BootstrapTests : IDisposable
         Started(Log(2)[1], "1.0.0", "recovery");
         Assert.Equal(new[] { "0.9.0", "1.0.0" }, Versions());
         Assert.Equal("1.0.0\n", File.ReadAllText(InRoot("launcher-version.txt")));
+        // The recovery start is done, so later plain starts run in normal mode again.
+        Assert.False(File.Exists(InRoot("launcher-recovery.txt")));
     }
 
     // Ends every launcher that a test started; a stand-in would otherwise run on for minutes.
