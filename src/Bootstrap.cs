@@ -216,7 +216,7 @@ internal static class Bootstrap
         string activePath = VersionPath(root, committed);
         string readyFile = Path.Combine(payload, Ready);
         bool mutationStarted = false;
-        bool committedSucceeded = false;
+        bool commitSucceeded = false;
         Process child = null;
         try
         {
@@ -276,7 +276,7 @@ internal static class Bootstrap
             // Written only after the new version confirmed its start. The new id comes first and
             // the fallback second. Older entries are dropped, since RunCurrent reads at most two.
             ReplaceText(Path.Combine(root, Pointer), committed + "\n" + previous + "\n");
-            committedSucceeded = true;
+            commitSucceeded = true;
             try { File.Delete(Path.Combine(root, Recovery)); }
             catch (IOException) { }
             try { Status(attemptFile, version, root, payload, "installed", string.Empty); }
@@ -291,7 +291,7 @@ internal static class Bootstrap
         {
             // Once the pointer names the new version it is live, so later failures still report
             // success and nothing is rolled back.
-            if (committedSucceeded) return 0;
+            if (commitSucceeded) return 0;
             string error = exception.Message;
             try { Stop(child); }
             catch (Exception stopFailure) { error += " " + stopFailure.Message; }
