@@ -114,14 +114,14 @@ internal static class Bootstrap
     }
 
     private static void Status(
-        string attempt,
+        string attemptFile,
         string version,
         string root,
         string stage,
         string phase,
         string message)
     {
-        ReplaceText(attempt, Json.Serialize(new
+        ReplaceText(attemptFile, Json.Serialize(new
         {
             version = version,
             root = root,
